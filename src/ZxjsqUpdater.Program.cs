@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -15,8 +16,8 @@ namespace ZxjsqUpdater
         static string LocalVerFile = Path.Combine(AppDir, "version.txt");
         static string MainExe = Path.Combine(AppDir, "zxjsq_app.exe");
 
-        static string RemoteVerUrl = "https://updates.example/version.txt";
-        static string BaseSite = "https://updates.example";
+        static string RemoteVerUrl = ConfigurationManager.AppSettings["RemoteVerUrl"] ?? "https://updates.example/version.txt";
+        static string BaseSite = ConfigurationManager.AppSettings["BaseSite"] ?? "https://updates.example";
 
         [STAThread]
         static void Main()

@@ -37,7 +37,7 @@ namespace ZxjsqUpdater
                 form.Shown += delegate
                 {
                     Thread t = new Thread(() => DoWork(form));
-                    t.IsBackground = true;
+                    t.IsBackground = false;
                     t.Start();
                 };
                 Application.Run(form);
@@ -183,7 +183,7 @@ namespace ZxjsqUpdater
                 {
                     form.SetProgress(e.ProgressPercentage, e.BytesReceived, e.TotalBytesToReceive);
                 };
-                wc.DownloadFile(url, dest);
+                wc.DownloadFileTaskAsync(url, dest).GetAwaiter().GetResult();
             }
         }
 

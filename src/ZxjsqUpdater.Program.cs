@@ -6,6 +6,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace ZxjsqUpdater
@@ -168,7 +169,9 @@ namespace ZxjsqUpdater
                 wc.Headers.Add("User-Agent", "ZxjsqUpdater/1.0");
                 wc.Proxy = WebRequest.GetSystemWebProxy();
                 wc.Proxy.Credentials = CredentialCache.DefaultCredentials;
-                return wc.DownloadString(url);
+                Task<string> task = wc.DownloadStringTaskAsync(url);
+                if (Task.WaitAny(new Task[] { task }, timeoutMs) < 0) wc.CancelAsync();
+                return task.GetAwaiter().GetResult();
             }
         }
 
@@ -267,13 +270,13 @@ namespace ZxjsqUpdater
 
         public void SetStatus(string text)
         {
-            if (InvokeRequired) { BeginInvoke(new Action<string>(SetStatus), text); return; }
+            if (InvokeRequired) { if (IsHandleCreated) BeginInvoke(new Action<string>(SetStatus), text); return; }
             status.Text = text;
         }
 
         public void SetProgress(int percent, long received, long total)
         {
-            if (InvokeRequired) { BeginInvoke(new Action<int, long, long>(SetProgress), percent, received, total); return; }
+            if (InvokeRequired) { if (IsHandleCreated) BeginInvoke(new Action<int, long, long>(SetProgress), percent, received, total); return; }
             bar.Value = Math.Max(0, Math.Min(100, percent));
             detail.Text = "已下载 " + FormatSize(received) + " / " + FormatSize(total);
         }

@@ -6,13 +6,34 @@ build || { echo "0 passed, 1 failed"; exit 1; }
 W=$(mktemp -d)
 trap 'rm -rf "$W"' EXIT
 
-# run NAME PORT LOCAL_VERSION_TXT SITE_VERSION SITE_URL [noserve]: starts the updater (60 s at most) in the background
+# slow_serve SITE_DIR PORT: like serve, with the setup made 1 MB long and sent at about 400 KB/s
+slow_serve() {
+  head -c 1000000 /dev/zero >> "$1/zxjsq_setup.exe"
+  python3 -c '
+import functools, http.server as h, sys, time
+class H(h.SimpleHTTPRequestHandler):
+    def copyfile(self, src, dst):
+        for b in iter(lambda: src.read(20000), b""): dst.write(b); time.sleep(0.05)
+h.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2])), functools.partial(H, directory=sys.argv[1])).serve_forever()' "$1" "$2" 2> /dev/null &
+  SITE_PID=$!
+  for i in $(seq 50); do (: < "/dev/tcp/127.0.0.1/$2") 2>/dev/null && return; sleep 0.1; done
+}
+
+# close WINDOW: sends WM_DELETE_WINDOW, as a window manager's close button does (there is none under Xvfb)
+close() {
+  /usr/bin/python3 -c '
+import sys; from Xlib import display, X, protocol
+d = display.Display(); w = d.create_resource_object("window", int(sys.argv[1])); a = d.intern_atom
+w.send_event(protocol.event.ClientMessage(window=w, client_type=a("WM_PROTOCOLS"), data=(32, [a("WM_DELETE_WINDOW"), X.CurrentTime, 0, 0, 0]))); d.flush()' "$1"
+}
+
+# run NAME PORT LOCAL_VERSION_TXT SITE_VERSION SITE_URL [noserve|slow_serve]: starts the updater (60 s at most) in the background
 run() {
   C=$W/$1
   mkdir -p "$C/tmp"
   layout "$C/app" "$C/site" "$2" "$3" "$4" "$5"
   SITE_PID=
-  [ "$6" = noserve ] || serve "$C/site" "$2"
+  [ "$6" = noserve ] || ${6:-serve} "$C/site" "$2"
   (cd "$C/app" && TMPDIR=$C/tmp timeout 60 mono ZxjsqUpdater.exe) &
   UPDATER=$!
 }
@@ -33,9 +54,23 @@ case_up_to_date() {
     [ ! -e "$C/tmp/zxjsq_setup_update.exe" ]
 }
 
+# updated: the setup ran silently, then the main program
+updated() {
+  [ "$(tr -d '\r' < "$C/tmp/zxjsq_stub.log")" = "$(printf 'zxjsq_setup_update.exe /VERYSILENT /SUPPRESSMSGBOXES /NORESTART /SP-\nzxjsq_app.exe ')" ]
+}
+
 case_update() {
   run update 18702 1.9.0 1.10.0 /zxjsq_setup.exe
-  finish && [ "$(tr -d '\r' < "$C/tmp/zxjsq_stub.log")" = "$(printf 'zxjsq_setup_update.exe /VERYSILENT /SUPPRESSMSGBOXES /NORESTART /SP-\nzxjsq_app.exe ')" ]
+  finish && updated
+}
+
+# the user closes the progress window while the setup downloads: the update still runs to its end
+case_update_window_closed() {
+  run update_window_closed 18705 1.9.0 1.10.0 /zxjsq_setup.exe slow_serve
+  local w= closed=no
+  for i in $(seq 100); do xdotool search --name 'MB / ' > /dev/null && w=$(xdotool search --name ' - ') && break; sleep 0.1; done
+  [ -n "$w" ] && [ ! -e "$C/tmp/zxjsq_stub.log" ] && close "$w" && closed=yes
+  finish && [ $closed = yes ] && updated
 }
 
 case_site_unreachable() {
@@ -55,7 +90,7 @@ case_download_fails() {
 }
 
 PASS=0 FAIL=0
-for t in up_to_date update site_unreachable download_fails; do
+for t in up_to_date update update_window_closed site_unreachable download_fails; do
   if case_$t; then
     PASS=$((PASS + 1)); echo "ok   $t"
   else

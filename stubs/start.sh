@@ -21,11 +21,16 @@ layout() {
   printf 'version=%s\nurl=%s\n' "$5" "$6" > "$2/version.txt"
 }
 
+# wait_port PORT: returns once 127.0.0.1:PORT answers (5 s at most)
+wait_port() {
+  for i in $(seq 50); do (: < "/dev/tcp/127.0.0.1/$1") 2>/dev/null && return; sleep 0.1; done
+}
+
 # serve SITE_DIR PORT: starts the site, sets SITE_PID and returns once the port answers
 serve() {
   python3 -m http.server --bind 127.0.0.1 --directory "$1" "$2" > "$1.log" 2>&1 &
   SITE_PID=$!
-  for i in $(seq 50); do (: < "/dev/tcp/127.0.0.1/$2") 2>/dev/null && return; sleep 0.1; done
+  wait_port "$2"
 }
 
 if [ "$0" = "${BASH_SOURCE[0]}" ]; then

@@ -16,7 +16,7 @@ class H(h.SimpleHTTPRequestHandler):
         for b in iter(lambda: src.read(20000), b""): dst.write(b); time.sleep(0.05)
 h.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2])), functools.partial(H, directory=sys.argv[1])).serve_forever()' "$1" "$2" 2> /dev/null &
   SITE_PID=$!
-  for i in $(seq 50); do (: < "/dev/tcp/127.0.0.1/$2") 2>/dev/null && return; sleep 0.1; done
+  wait_port "$2"
 }
 
 # close WINDOW: sends WM_DELETE_WINDOW, as a window manager's close button does (there is none under Xvfb)
